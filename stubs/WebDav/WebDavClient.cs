@@ -50,7 +50,10 @@ namespace WebDav
 
         public WebDavClient(WebDavClientParams clientParams)
         {
-            httpClient = new HttpClient(new HttpClientHandler { Credentials = clientParams.Credentials, PreAuthenticate = true })
+            // WebRequestHandler sends through HttpWebRequest, as HttpClientHandler does on .NET
+            // Framework, so a failed request ends in a WebException (ConnectFailure when no device
+            // answers); Mono's own HttpClientHandler gives a SocketException instead.
+            httpClient = new HttpClient(new WebRequestHandler { Credentials = clientParams.Credentials, PreAuthenticate = true })
             {
                 BaseAddress = clientParams.BaseAddress
             };
