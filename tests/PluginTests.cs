@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using QuaveVio.DeviceManagement.Contracts;
+using QuaveVio.DeviceManagement.Model;
+using QuaveVio.DeviceManagement.Plugins.NEUF;
+using QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX;
+using Xunit;
+
+namespace Tests
+{
+    public class PluginTests
+    {
+        [Fact]
+        public void Initialization_ReadsShippedConfiguration_AndDefinitionsCarryTheirTexts()
+        {
+            var log = new RecordingLog();
+            var plugin = Plugin.Create(log);
+
+            Assert.Empty(log.Errors);
+            Assert.Equal(new[] { "Install", "Uninstall", "Configure" }, plugin.Actions.Select(a => a.DisplayName));
+            Assert.DoesNotContain(plugin.Properties.Concat(plugin.ApplicationDefinition.Properties), p => string.IsNullOrEmpty(p.DisplayName));
+            var wiring = plugin.ApplicationDefinition.Properties.Single(p => p.Name == "AppWiring");
+            Assert.Equal(new[] { "ASExtAuth", "EQIntAuth", "ASEQIntAuth" }, wiring.SelectOptions.Select(o => o.Name));
+        }
+
+        [Fact]
+        public void Initialization_WithoutConfigurationSection_LogsFailure()
+        {
+            var configFile = typeof(SamsungSmartUXDevice).Assembly.Location + ".config";
+            File.Move(configFile, configFile + ".away");
+            try
+            {
+                var log = new RecordingLog();
+                Plugin.Create(log);
+
+                Assert.Contains(log.Errors, e => e.Contains("Initialization Failed") && e.Contains("Configuration for plugin"));
+            }
+            finally
+            {
+                File.Move(configFile + ".away", configFile);
+            }
+        }
+
+        [Fact]
+        public void ProcessFolderItems_SortsClientServiceAndInvalidPackages()
+        {
+            var items = new[] { Apks.Client, Apks.Service, Apks.Invalid }.Select(p => (IFolderItem)new FolderItem { FullPath = p }).ToList();
+
+            var result = Plugin.Create().ProcessFolderItems(items);
+
+            Assert.Equal(new[] { "Client packages", "Service packages", "Invalid packages" }, result.Select(i => i.Group));
+            Assert.Equal(new Dictionary<string, string> { { "Name", "Smart UX Service" }, { "Version", "2.0.1" }, { "VendorRegId", "Acme" }, { "AppRegId", "Service" } }, result[1].Metadata);
+            Assert.Equal("Client", result[0].Metadata["AppRegId"]);
+        }
+
+        [Fact]
+        public void ProcessPropertyDefinitions_OffersEachPackageForItsRole()
+        {
+            var plugin = Plugin.Create();
+            var items = new[] { Apks.Client, Apks.Service, Apks.Invalid }.Select(p => (IFolderItem)new FolderItem { FullPath = p }).ToList();
+
+            var definitions = plugin.ProcessPropertyDefinitions(items, plugin.Properties.ToList());
+
+            var client = definitions.Single(d => d.Name == "DeviceClientPackage").SelectOptions.Single();
+            var service = definitions.Single(d => d.Name == "DeviceServicePackage").SelectOptions.Single();
+            Assert.Equal(Apks.Client, client.Name);
+            Assert.Equal("client.apk - Smart UX Client (1.2.0)", client.DisplayName);
+            Assert.Equal(Apks.Service, service.Name);
+        }
+
+        [Theory]
+        [InlineData("", "AppWiring")]
+        [InlineData("ASExtAuth", "AppWiring ASServerAddress ASServerPort ASServerSSL")]
+        [InlineData("EQIntAuth", "AppWiring EQServerAddress EQServerPort EQServerSSL EQServer2Address EQServer2Port EQServer2SSL EQServer3Address EQServer3Port EQServer3SSL EQServer4Address EQServer4Port EQServer4SSL")]
+        public void OnEditApplicationProfile_ShowsOnlyTheFieldsOfTheWiring(string wiring, string shown)
+        {
+            var plugin = Plugin.Create();
+
+            var properties = plugin.OnEditApplicationProfile(Plugin.Profile(plugin, "AppWiring=" + wiring));
+
+            Assert.Equal(shown, string.Join(" ", properties.Where(p => !p.Hidden).Select(p => p.Name)));
+        }
+
+        [Theory]
+        // Unused queue slots are dropped; both sides stay.
+        [InlineData("ASEQIntAuth", "ASServerAddress=as EQServerAddress=eq1 EQServer2Address=eq2", "ASEQ", true, "as eq1 eq2")]
+        // ASExtAuth keeps the AS side alone; EQIntAuth the EQ side alone.
+        [InlineData("ASExtAuth", "ASServerAddress=as EQServerAddress=eq1", "EQOut", false, "as")]
+        [InlineData("EQIntAuth", "ASServerAddress=as EQServerAddress=eq1", "EQOutAS", true, "eq1")]
+        // A mode whose required side is missing falls back to None, leaving Authentication as it was.
+        [InlineData("ASEQIntAuth", "EQServerAddress=eq1", "None", null, "eq1")]
+        [InlineData("ASExtAuth", "EQServerAddress=eq1", "None", null, "")]
+        public void ParseApplicationProfile_KeepsTheEndpointsTheWiringNeeds(string wiring, string addresses, string expectedWiring, bool? authentication, string kept)
+        {
+            var values = ("AppWiring=" + wiring + " " + addresses).Split(' ').ToDictionary(v => v.Split('=')[0], v => v.Split('=')[1]);
+            var properties = new[] { "AppWiring", "ASServerAddress", "EQServerAddress", "EQServer2Address", "EQServer3Address", "EQServer4Address" }
+                .Select(n => (IProperty)new Property { Name = n, Value = values.ContainsKey(n) ? values[n] : "" }).ToList();
+            var context = new SamsungSmartUXApplicationContext { Authentication = authentication.HasValue ? !authentication.Value : true };
+
+            context.ParseApplicationProfile(new ApplicationProfile { Properties = properties });
+
+            Assert.Equal((Wiring)Enum.Parse(typeof(Wiring), expectedWiring), context.Wiring);
+            Assert.Equal(authentication ?? true, context.Authentication);
+            Assert.Equal(kept, string.Join(" ", context.ServerEndpoints.Select(e => e.ServerAddress)));
+            Assert.All(context.ServerEndpoints, e => Assert.Equal(e.ServerAddress == "as" ? ServerEndpointType.Secure : ServerEndpointType.Unsecure, e.Type));
+        }
+    }
+}
