@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX;
@@ -44,7 +43,7 @@ namespace Tests
 
         private IDevice Device(string password = "secret", string address = DeviceFixture.Address, params string[] values)
         {
-            var properties = Host.Program.CreateProperties(plugin.Properties, Plugin.Values(new[] { "DeviceUseSSL=false", "DeviceClientPackage=" + Apks.Client, "DeviceServicePackage=" + Apks.Service }.Concat(values).ToArray()));
+            var properties = Host.Program.CreateProperties(plugin.Properties, Host.Program.ParseValues(new[] { "DeviceUseSSL=false", "DeviceClientPackage=" + Apks.Client, "DeviceServicePackage=" + Apks.Service }.Concat(values)));
             return new Device { Id = 7, Address = address, Username = "admin", Password = password, Properties = properties };
         }
 

@@ -46,9 +46,7 @@ namespace Tests
         [Fact]
         public void ProcessFolderItems_SortsClientServiceAndInvalidPackages()
         {
-            var items = new[] { Apks.Client, Apks.Service, Apks.Invalid }.Select(p => (IFolderItem)new FolderItem { FullPath = p }).ToList();
-
-            var result = Plugin.Create().ProcessFolderItems(items);
+            var result = Plugin.Create().ProcessFolderItems(Apks.Items());
 
             Assert.Equal(new[] { "Client packages", "Service packages", "Invalid packages" }, result.Select(i => i.Group));
             Assert.Equal(new Dictionary<string, string> { { "Name", "Smart UX Service" }, { "Version", "2.0.1" }, { "VendorRegId", "Acme" }, { "AppRegId", "Service" } }, result[1].Metadata);
@@ -59,9 +57,7 @@ namespace Tests
         public void ProcessPropertyDefinitions_OffersEachPackageForItsRole()
         {
             var plugin = Plugin.Create();
-            var items = new[] { Apks.Client, Apks.Service, Apks.Invalid }.Select(p => (IFolderItem)new FolderItem { FullPath = p }).ToList();
-
-            var definitions = plugin.ProcessPropertyDefinitions(items, plugin.Properties.ToList());
+            var definitions = plugin.ProcessPropertyDefinitions(Apks.Items(), plugin.Properties.ToList());
 
             var client = definitions.Single(d => d.Name == "DeviceClientPackage").SelectOptions.Single();
             var service = definitions.Single(d => d.Name == "DeviceServicePackage").SelectOptions.Single();
@@ -94,7 +90,7 @@ namespace Tests
         [InlineData("ASExtAuth", "EQServerAddress=eq1", "None", null, "")]
         public void ParseApplicationProfile_KeepsTheEndpointsTheWiringNeeds(string wiring, string addresses, string expectedWiring, bool? authentication, string kept)
         {
-            var values = ("AppWiring=" + wiring + " " + addresses).Split(' ').ToDictionary(v => v.Split('=')[0], v => v.Split('=')[1]);
+            var values = Host.Program.ParseValues(("AppWiring=" + wiring + " " + addresses).Split(' '));
             var properties = new[] { "AppWiring", "ASServerAddress", "EQServerAddress", "EQServer2Address", "EQServer3Address", "EQServer4Address" }
                 .Select(n => (IProperty)new Property { Name = n, Value = values.ContainsKey(n) ? values[n] : "" }).ToList();
             var context = new SamsungSmartUXApplicationContext { Authentication = authentication.HasValue ? !authentication.Value : true };

@@ -40,19 +40,7 @@ namespace Tests
 
         public static IApplicationProfile Profile(SamsungSmartUXDevice plugin, params string[] values)
         {
-            return new ApplicationProfile { Properties = Host.Program.CreateProperties(plugin.ApplicationDefinition.Properties, Values(values)) };
-        }
-
-        /// <summary>Name=Value pairs; a later one wins.</summary>
-        public static Dictionary<string, string> Values(string[] values)
-        {
-            var result = new Dictionary<string, string>();
-            foreach (var value in values.Select(v => v.Split(new[] { '=' }, 2)))
-            {
-                result[value[0]] = value[1];
-            }
-
-            return result;
+            return new ApplicationProfile { Properties = Host.Program.CreateProperties(plugin.ApplicationDefinition.Properties, Host.Program.ParseValues(values)) };
         }
     }
 
@@ -63,6 +51,11 @@ namespace Tests
         public static readonly string Client = Write("client.apk", "assets/smartux/app.xml", App("Smart UX Client", "1.2.0", "Client"));
         public static readonly string Service = Write("service.apk", "assets/install/SPX.par", Zip("app.xml", App("Smart UX Service", "2.0.1", "Service")));
         public static readonly string Invalid = Write("invalid.apk", null, null);
+
+        public static List<IFolderItem> Items()
+        {
+            return new[] { Client, Service, Invalid }.Select(p => (IFolderItem)new FolderItem { FullPath = p }).ToList();
+        }
 
         private static byte[] App(string name, string version, string appRegId)
         {

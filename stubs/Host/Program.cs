@@ -35,7 +35,7 @@ namespace Host
 
             var job = args[3];
             var rest = args.Skip(job == "files" ? 5 : 4);
-            var values = rest.Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : string.Empty);
+            var values = ParseValues(rest);
             var device = new Device { Id = 1, Address = args[0], Username = args[1], Password = args[2], Properties = CreateProperties(plugin.Properties, values) };
             var profile = new ApplicationProfile { Properties = CreateProperties(plugin.ApplicationDefinition.Properties, values) };
 
@@ -100,6 +100,18 @@ namespace Host
         public static void TrustDeviceCertificates()
         {
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+        }
+
+        /// <summary>Name=Value pairs by name; a later one wins.</summary>
+        public static Dictionary<string, string> ParseValues(IEnumerable<string> pairs)
+        {
+            var values = new Dictionary<string, string>();
+            foreach (var pair in pairs.Select(a => a.Split(new[] { '=' }, 2)))
+            {
+                values[pair[0]] = pair.Length > 1 ? pair[1] : string.Empty;
+            }
+
+            return values;
         }
 
         /// <summary>One property per definition, at its default value unless values names it.</summary>

@@ -44,7 +44,7 @@ namespace WebDav
         public Stream Stream { get; private set; }
     }
 
-    public class WebDavClient : IDisposable
+    public class WebDavClient
     {
         private readonly HttpClient httpClient;
 
@@ -94,11 +94,6 @@ namespace WebDav
             {
                 return new WebDavResponse((int)response.StatusCode);
             }
-        }
-
-        public void Dispose()
-        {
-            httpClient.Dispose();
         }
     }
 }
