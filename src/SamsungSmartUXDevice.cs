@@ -158,7 +158,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
             }
             catch (Exception ex)
             {
-                Logger.LogWarning("Samsung Smart UX -> Error getting local IP address: {0}", ex.Message);
+                Logger?.LogWarning("Samsung Smart UX -> Error getting local IP address: {0}", ex.Message);
             }
 
             return result;
@@ -263,6 +263,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
             catch (Exception ex)
             {
                 Logger.LogError("Samsung Smart UX -> Samsung Smart UX Initialization Failed. Error: {0}", ex.Message);
+                throw;
             }
         }
 
@@ -483,9 +484,10 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
 
             var appManagementUrl = string.Format("{0}://{1}/solution/apkupdate.cgi", deviceContext.UseSSL ? "https" : "http", device.Address);
             ReturnCode result;
+            HttpClient httpClient = null;
             try
             {
-                var httpClient = new HttpClient(new WebRequestHandler
+                httpClient = new HttpClient(new WebRequestHandler
                 {
                     ServerCertificateValidationCallback = CertificateValidation.Handler
                 }); 
@@ -522,7 +524,6 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                             result = ReturnCode.DeviceInternalServerError;
                             break;
                     }
-                    httpClient.Dispose();
                 }
             }
             catch (Exception ex)
@@ -533,6 +534,10 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                 {
                     result = ReturnCode.DeviceNotReachable;
                 }
+            }
+            finally
+            {
+                httpClient?.Dispose();
             }
 
             Logger.LogVerbose("Samsung Smart UX -> Installation of package {0} to device {1} completed, result: {2}", packageFileName, device.Address, result);
@@ -566,6 +571,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                 {
                     result = ReturnCode.DeviceInternalServerError;
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -588,6 +594,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                             result = ReturnCode.DeviceInternalServerError;
                             break;
                     }
+                    response.Close();
                 }
                 else if (webException != null && webException.Status == WebExceptionStatus.ConnectFailure)
                 {
@@ -677,14 +684,17 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                 Logger.LogError(ex);
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotFound)
+                    using (ex.Response)
                     {
-                        return ApplicationStatus.NotFound;
-                    }
+                        if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotFound)
+                        {
+                            return ApplicationStatus.NotFound;
+                        }
 
-                    if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.Unauthorized)
-                    {
-                        return ApplicationStatus.AuthenticationError;
+                        if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.Unauthorized)
+                        {
+                            return ApplicationStatus.AuthenticationError;
+                        }
                     }
                 }
                 else if (ex.Status == WebExceptionStatus.ConnectFailure)

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Plugins.NEUF;
 using QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX;
+using QuaveVio.Framework.Contracts;
 using Xunit;
 
 namespace Tests
@@ -26,20 +28,35 @@ namespace Tests
         }
 
         [Fact]
-        public void Initialization_WithoutConfigurationSection_LogsFailure()
+        public void Initialization_WithoutConfigurationSection_LogsAndThrows()
         {
             var configFile = typeof(SamsungSmartUXDevice).Assembly.Location + ".config";
             File.Move(configFile, configFile + ".away");
             try
             {
                 var log = new RecordingLog();
-                Plugin.Create(log);
-
+                Assert.Throws<PluginException>(() => Plugin.Create(log));
                 Assert.Contains(log.Errors, e => e.Contains("Initialization Failed") && e.Contains("Configuration for plugin"));
             }
             finally
             {
                 File.Move(configFile + ".away", configFile);
+            }
+        }
+
+        [Fact]
+        public void Constructor_WhenHostNameDoesNotResolve_StillLoads()
+        {
+            // The host name is changed in a UTS namespace of its own, so only the example host started there sees it.
+            var host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
+            var start = new ProcessStartInfo("unshare", "-u sh -c \"hostname no-such-host.invalid && mono '" + host + "' 127.0.0.4 admin secret edit AppWiring=EQIntAuth\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("Shown: AppWiring, EQServerAddress", output);
             }
         }
 
