@@ -196,7 +196,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                 string informationDetails;
                 var status = GetApplicationStatus(deviceContext, device, out informationDetails, deviceContext.ClientPackage);
                 var success = status == ApplicationStatus.Enabled || status == ApplicationStatus.Disabled || status == ApplicationStatus.Unknown;
-                Logger.LogInformation("Samsung Smart UX -> Retrieved application status on device {0}: {1}", new object[] { device.Address, Enum.GetName(typeof(ApplicationStatus), status) });
+                Logger.LogInformation("Samsung Smart UX -> Retrieved application status on device {0}: {1}", device.Address, Enum.GetName(typeof(ApplicationStatus), status));
                 if (!success)
                 {
                     return new DeviceStatus
@@ -1181,8 +1181,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
 
         private static List<IProperty> FilterProperties(IEnumerable<IProperty> properties)
         {
-            var propertyList = properties.ToList();
-            return propertyList.ToList();
+            return properties.ToList();
         }
 
 
