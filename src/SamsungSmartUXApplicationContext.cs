@@ -139,11 +139,11 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                         endpoints[i].UseSSL = true;
                     }
 
-                    // The aS and eQ checks below look at the list Cleanup returns, not at the raw
-                    // array.
+                    // The hasAS and hasEQ checks below look at the list Cleanup returns, not at the
+                    // raw array.
                     ServerEndpoints = Helper.Cleanup(endpoints.ToList(), Wiring);
-                    var aS = ServerEndpoints.Any(e => e.Type == ServerEndpointType.Secure);
-                    var eQ = ServerEndpoints.Any(e => e.Type == ServerEndpointType.Unsecure);
+                    var hasAS = ServerEndpoints.Any(e => e.Type == ServerEndpointType.Secure);
+                    var hasEQ = ServerEndpoints.Any(e => e.Type == ServerEndpointType.Unsecure);
 
                     // Wiring values without a case here leave the endpoints and Authentication
                     // untouched.
@@ -154,7 +154,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                         case Wiring.ASEQ:
                             // Both kinds are needed; with no secure endpoint left, the mode
                             // becomes None and Authentication keeps its prior value.
-                            if (!aS || !eQ)
+                            if (!hasAS || !hasEQ)
                             {
                                 Wiring = Wiring.None;
                                 break;
@@ -166,7 +166,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
 
                             break;
                         case Wiring.EQOut:
-                            if (!aS)
+                            if (!hasAS)
                             {
                                 Wiring = Wiring.None;
                             }
@@ -180,7 +180,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Samsung.SmartUX
                             ServerEndpoints.RemoveAll(e => e.Type == ServerEndpointType.Unsecure);
                             break;
                         case Wiring.EQOutAS:
-                            if (!eQ)
+                            if (!hasEQ)
                             {
                                 Wiring = Wiring.None;
                             }
